@@ -1053,7 +1053,7 @@ namespace PushServer
                                     }
                                     else if (param.Contains("template="))
                                     {
-                                        templatein = param.Split('=')[1];
+                                        templatein = param.Replace("template=", "");
                                     }
                                 }
                                 ProcessEmployeeFingerPrint(serialNumber, pin, fingerid, templatein);
@@ -1099,7 +1099,7 @@ namespace PushServer
                                     }
                                     else if (param.Contains("tmp="))
                                     {
-                                        tmp = param.Split('=')[1];
+                                        tmp = param.Replace("tmp=", "");
                                     }
                                     else if (param.Contains("type="))
                                     {
@@ -1451,7 +1451,7 @@ namespace PushServer
                     AccessUtils.AccessUtils.LogPush.Debug("str3=" + teste2.Length);
                     string pin = teste2[0].Split('=')[1];//PIN=qwerqwr1
                     AccessUtils.AccessUtils.LogPush.Debug("pin=" + pin);
-                    ProcessEmployeeFace(serialNumber, pin, teste2[4].Split('=')[1], Convert.ToInt32(teste2[1].Split('=')[1]));
+                    ProcessEmployeeFace(serialNumber, pin, teste2[4].Replace("TMP=", ""), Convert.ToInt32(teste2[1].Split('=')[1]));
                 }
             }
 
@@ -2183,7 +2183,7 @@ namespace PushServer
                                 AccessUtils.AccessUtils.LogPush.Debug("card after convert: " + card);
                             }
 
-                            DataTable dtRFidCards = dictionaryDeviceDatabase[serialNumber].getRfidCard(idEmployee);
+                            DataTable dtRFidCards = dictionaryDeviceDatabase[serialNumber].GetEmployeeRfidCard(idEmployee);
                             if (dtRFidCards != null && dtRFidCards.Rows.Count > 0)
                             {
                                 dictionaryDeviceDatabase[serialNumber].UpdateEmployeeRfidCard(dtRFidCards.Rows[0]["idRfidCards"].ToString(), card);

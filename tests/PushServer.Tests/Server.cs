@@ -1,0 +1,150 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml;
+using Microsoft.Data.Sqlite;
+
+namespace PushServer.Tests
+{
+    // The program as the README starts it, in a folder of its own with a SQLite database made from the
+    // shipped schema; requests are sent as a terminal sends them.
+    public class Server : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "pushserver-" + Guid.NewGuid().ToString("N"));
+        public readonly int Port;
+        private readonly Process _process;
+
+        public Server() : this(true) { }
+
+        protected Server(bool useSqlLite, params string[] settings)
+        {
+            Directory.CreateDirectory(Folder);
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
+                File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
+            Directory.CreateSymbolicLink(Path.Combine(Folder, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
+
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            string config = Path.Combine(Folder, "PushServer.dll.config");
+            XmlDocument xml = new XmlDocument();
+            xml.Load(config);
+            string[] values = new[] { "ServerPort", Port.ToString(), "UseSQLLite", useSqlLite.ToString(), "SQLLiteConn", ConnectionString }.Concat(settings).ToArray();
+            for (int i = 0; i < values.Length; i += 2)
+            {
+                XmlElement node = (XmlElement)(xml.SelectSingleNode("//add[@key='" + values[i] + "']") ?? xml.SelectSingleNode("//add[@name='" + values[i] + "']"));
+                node.SetAttribute(node.HasAttribute("key") ? "value" : "connectionString", values[i + 1]);
+            }
+            xml.Save(config);
+            if (useSqlLite)
+                Execute(File.ReadAllText(Path.Combine(Folder, "schema.sql")));
+
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", "PushServer.dll") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            _process = Process.Start(start);
+            _process.OutputDataReceived += (s, e) => { };
+            _process.ErrorDataReceived += (s, e) => { };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    using (new TcpClient("127.0.0.1", Port)) { }
+                    break;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    System.Threading.Thread.Sleep(200);
+                }
+            }
+        }
+
+        public string ConnectionString
+        {
+            get { return "Data Source=" + Path.Combine(Folder, "pushserver.db"); }
+        }
+
+        public DataTable Query(string sql, params object[] values)
+        {
+            using (SqliteConnection conn = new SqliteConnection(ConnectionString))
+            {
+                conn.Open();
+                SqliteCommand cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                DataTable table = new DataTable();
+                table.Load(cmd.ExecuteReader());
+                return table;
+            }
+        }
+
+        public void Execute(string sql, params object[] values)
+        {
+            Query(sql, values);
+        }
+
+        public string AddDevice(string serialNumber, int timeZone = 0, bool isAccessDevice = false)
+        {
+            string id = Guid.NewGuid().ToString();
+            Execute("INSERT INTO Devices (idDevices, serialNumber, deviceTimeZone, isAccessDevice) VALUES (@p0, @p1, @p2, @p3)", id, serialNumber, timeZone, isAccessDevice);
+            return id;
+        }
+
+        public string AddEmployee(int number, string name)
+        {
+            string id = Guid.NewGuid().ToString();
+            Execute("INSERT INTO Employees (idEmployees, number, name) VALUES (@p0, @p1, @p2)", id, number, name);
+            return id;
+        }
+
+        public string Get(string pathAndQuery)
+        {
+            return Send("GET /iclock/" + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: iClock Proxy/1.09\r\nAccept: */*\r\n\r\n");
+        }
+
+        // five headers before the body, as the terminals send
+        public string Post(string pathAndQuery, string body)
+        {
+            return Send("POST /iclock/" + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: iClock Proxy/1.09\r\nAccept: */*\r\n" +
+                "Content-Type: text/plain\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+        }
+
+        // the body of the answer; null when the server does not answer
+        private string Send(string request)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", Port))
+            {
+                client.ReceiveTimeout = 4000;
+                NetworkStream stream = client.GetStream();
+                byte[] bytes = Encoding.ASCII.GetBytes(request);
+                stream.Write(bytes, 0, bytes.Length);
+                MemoryStream answer = new MemoryStream();
+                try
+                {
+                    stream.CopyTo(answer);
+                }
+                catch (IOException)
+                {
+                    return null;
+                }
+                string text = Encoding.ASCII.GetString(answer.ToArray());
+                return text.Substring(text.IndexOf("\r\n\r\n") + 4);
+            }
+        }
+
+        public void Dispose()
+        {
+            _process.Kill(true);
+            _process.WaitForExit();
+            Directory.Delete(Folder, true);
+        }
+    }
+}
