@@ -2293,7 +2293,6 @@ namespace PushServer
             string cmdresult = "";
             try
             {
-                CommandCount++;
                 if (Command.Length > 0)
                 {
                     cmdresult = string.Format("C:{0}:{1}\n", CommandCount, Command);

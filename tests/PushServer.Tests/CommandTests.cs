@@ -51,7 +51,8 @@ namespace PushServer.Tests
             _server.Execute("INSERT INTO TimeZonesEmployeesSchedules (idTimeZonesEmployeesSchedules, idEmployees, idDevices, idTimeZones, startDate, endDate) " +
                 "VALUES (@p0, @p1, @p2, @p3, '2000-01-01 00:00:00', '2099-12-31 23:59:59')", Guid.NewGuid().ToString(), idEmployee, idDevice, idTimeZone);
 
-            Assert.Matches(@"^C:\d+:DATA QUERY tablename=transaction,fielddesc=\*,filter=\*\n$", _server.Get("getrequest?SN=CMD3&pushver=3.1.2"));
+            string dailyQuery = _server.Get("getrequest?SN=CMD3&pushver=3.1.2");
+            Assert.Matches(@"^C:\d+:DATA QUERY tablename=transaction,fielddesc=\*,filter=\*\n$", dailyQuery);
             Assert.Equal(DateTime.Now.Date, Convert.ToDateTime(_server.Query("SELECT updatedAt FROM Devices WHERE idDevices = @p0", idDevice).Rows[0][0]).Date);
 
             string sendUser = Queue(idDevice, Oids.oidCommandsSendUser, "301|true|true|true|true|true|1|2|true", 1);
@@ -68,6 +69,9 @@ namespace PushServer.Tests
             Assert.Equal(1L, Command(unsupported)["status"]);
             Assert.Equal("Terminal em ADMS, função não suportada", Command(unsupported)["message"]);
 
+            // the answer to the daily query leaves the queued commands waiting
+            _server.Post("devicecmd?SN=CMD3", "ID=" + Regex.Match(dailyQuery, @"C:(\d+):").Groups[1].Value + "&Return=0&CMD=DATA\n");
+            Assert.Equal(0L, Command(sendUser)["status"]);
             string userId = Regex.Match(commands, @"C:(\d+):DATA UPDATE user ").Groups[1].Value;
             _server.Post("devicecmd?SN=CMD3", "ID=" + userId + "&Return=0&CMD=DATA\n");
 
