@@ -28,10 +28,7 @@ namespace PushServer.Tests
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             Directory.CreateSymbolicLink(Path.Combine(Folder, "runtimes"), Path.Combine(AppContext.BaseDirectory, "runtimes"));
 
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            Port = FreePort();
 
             string config = Path.Combine(Folder, "PushServer.dll.config");
             XmlDocument xml = new XmlDocument();
@@ -46,18 +43,33 @@ namespace PushServer.Tests
             if (useSqlLite)
                 Execute(File.ReadAllText(Path.Combine(Folder, "schema.sql")));
 
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", "PushServer.dll") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
-            _process = Process.Start(start);
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            _process = Start(Folder, "PushServer.dll", Port);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        // a program of the build, once it listens on its port
+        public static Process Start(string folder, string arguments, int port)
+        {
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", arguments) { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            Process process = Process.Start(start);
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             for (int tries = 0; ; tries++)
             {
                 try
                 {
-                    using (new TcpClient("127.0.0.1", Port)) { }
-                    break;
+                    using (new TcpClient("127.0.0.1", port)) { }
+                    return process;
                 }
                 catch (SocketException) when (tries < 100)
                 {
@@ -73,7 +85,12 @@ namespace PushServer.Tests
 
         public DataTable Query(string sql, params object[] values)
         {
-            using (SqliteConnection conn = new SqliteConnection(ConnectionString))
+            return QueryFile(ConnectionString, sql, values);
+        }
+
+        public static DataTable QueryFile(string connectionString, string sql, params object[] values)
+        {
+            using (SqliteConnection conn = new SqliteConnection(connectionString))
             {
                 conn.Open();
                 SqliteCommand cmd = conn.CreateCommand();
@@ -140,7 +157,7 @@ namespace PushServer.Tests
             }
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             _process.Kill(true);
             _process.WaitForExit();
