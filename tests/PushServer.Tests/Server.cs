@@ -35,10 +35,7 @@ namespace PushServer.Tests
             xml.Load(config);
             string[] values = new[] { "ServerPort", Port.ToString(), "UseSQLLite", useSqlLite.ToString(), "SQLLiteConn", ConnectionString }.Concat(settings).ToArray();
             for (int i = 0; i < values.Length; i += 2)
-            {
-                XmlElement node = (XmlElement)(xml.SelectSingleNode("//add[@key='" + values[i] + "']") ?? xml.SelectSingleNode("//add[@name='" + values[i] + "']"));
-                node.SetAttribute(node.HasAttribute("key") ? "value" : "connectionString", values[i + 1]);
-            }
+                ((XmlElement)xml.SelectSingleNode("//add[@key='" + values[i] + "']")).SetAttribute("value", values[i + 1]);
             xml.Save(config);
             if (useSqlLite)
                 Execute(File.ReadAllText(Path.Combine(Folder, "schema.sql")));
