@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Data;
 using System.Text;
 using System.Net;
@@ -24,9 +25,9 @@ namespace PushServer
         private string rebootTime = "";
         private string serialNumberDevice = "";
         private int _serverPort;
-        private Dictionary<string, string> dictionaryDeviceVersion;
-        private Dictionary<string, DataTable> dictionaryDeviceInformation;
-        private Dictionary<string, DataLayer.Queries> dictionaryDeviceDatabase;
+        private ConcurrentDictionary<string, string> dictionaryDeviceVersion;
+        private ConcurrentDictionary<string, DataTable> dictionaryDeviceInformation;
+        private ConcurrentDictionary<string, DataLayer.Queries> dictionaryDeviceDatabase;
         private Hashtable devicesConnections;
         public PushServer(int serverPort)
         {
@@ -46,9 +47,9 @@ namespace PushServer
             serverSocket.Start();
             AccessUtils.AccessUtils.LogPush.Debug("Server Started");
 
-            dictionaryDeviceVersion = new Dictionary<string, string>();
-            dictionaryDeviceInformation = new Dictionary<string, DataTable>();
-            dictionaryDeviceDatabase = new Dictionary<string, DataLayer.Queries>();
+            dictionaryDeviceVersion = new ConcurrentDictionary<string, string>();
+            dictionaryDeviceInformation = new ConcurrentDictionary<string, DataTable>();
+            dictionaryDeviceDatabase = new ConcurrentDictionary<string, DataLayer.Queries>();
 
             timeSleep = 1000;
             rebootTime = "";
@@ -120,6 +121,19 @@ namespace PushServer
                 // max size of package, maybe its to low
                 byte[] bReceive = new byte[1024 * 1024 * 2];
                 int i = remoteSocket.Receive(bReceive);
+                // a large post comes in several segments: read on until the body of its Content-Length is in
+                string sHeader = Encoding.ASCII.GetString(bReceive, 0, i);
+                Match contentLength = Regex.Match(sHeader, "Content-Length: *(\\d+)", RegexOptions.IgnoreCase);
+                if (sHeader.IndexOf("\r\n\r\n") > 0 && contentLength.Success)
+                {
+                    int total = (int)Math.Min(sHeader.IndexOf("\r\n\r\n") + 4 + Convert.ToInt64(contentLength.Groups[1].Value), bReceive.Length);
+                    int received = i;
+                    while (i < total && received > 0)
+                    {
+                        received = remoteSocket.Receive(bReceive, i, total - i, SocketFlags.None);
+                        i += received;
+                    }
+                }
                 byte[] bReceive1 = new byte[i];
                 for (int z = 0; z < i; z++)
                 {
@@ -166,7 +180,7 @@ namespace PushServer
 
                     if (Convert.ToBoolean(System.Configuration.ConfigurationManager.AppSettings["UseCloud"]))
                     {
-                        dbConnstr = devicesConnections[serialNumber].ToString();
+                        dbConnstr = Convert.ToString(devicesConnections[serialNumber]);
                         if (dbConnstr == "")
                         {
                             AccessUtils.AccessUtils.LogPush.Debug("SerialNumber does not exists in database of cloud. Ignore device: " + serialNumber);
@@ -190,7 +204,7 @@ namespace PushServer
                     
 
                     AccessUtils.AccessUtils.LogPush.Debug("Add database connection for device: " + serialNumber);
-                    dictionaryDeviceDatabase.Add(serialNumber, new DataLayer.Queries(dalNew));
+                    dictionaryDeviceDatabase.TryAdd(serialNumber, new DataLayer.Queries(dalNew));
 
                 }
                 else
@@ -209,7 +223,7 @@ namespace PushServer
                         if (dtDevice != null && dtDevice.Rows.Count > 0)
                         {
                             AccessUtils.AccessUtils.LogPush.Debug("Add device information for device: " + serialNumber);
-                            dictionaryDeviceInformation.Add(serialNumber, dtDevice);
+                            dictionaryDeviceInformation.TryAdd(serialNumber, dtDevice);
                         }
                         else
                         {
@@ -236,7 +250,7 @@ namespace PushServer
                         if (strReceive.Contains("pushver"))
                         {
                             AccessUtils.AccessUtils.LogPush.Debug("Get version from string: " + serialNumber);
-                            dictionaryDeviceVersion.Add(serialNumber, (strReceive.Substring(strReceive.IndexOf("pushver=") + 8)).Split('&')[0].Split(' ')[0]);
+                            dictionaryDeviceVersion.TryAdd(serialNumber, (strReceive.Substring(strReceive.IndexOf("pushver=") + 8)).Split('&')[0].Split(' ')[0]);
                         }
                         else
                         {
@@ -245,7 +259,7 @@ namespace PushServer
                             {
                                 if (dictionaryDeviceInformation.ContainsKey(serialNumber))
                                 {
-                                    dictionaryDeviceVersion.Add(serialNumber, dictionaryDeviceInformation[serialNumber].Rows[0]["pushVersion"].ToString());
+                                    dictionaryDeviceVersion.TryAdd(serialNumber, dictionaryDeviceInformation[serialNumber].Rows[0]["pushVersion"].ToString());
                                 }
                                 else
                                 {
@@ -328,13 +342,15 @@ namespace PushServer
                 else if (strReceive.IndexOf("getrequest?") > 0)
                 {
                     AccessUtils.AccessUtils.LogPush.Debug("getrequest");
-                    getrequestProcess(sHttpVersion, sMimeType1, ref remoteSocket, serialNumber, pushVersionEqualOrGreaterTo3);
+                    lock (_commandSendToDevice)
+                        getrequestProcess(sHttpVersion, sMimeType1, ref remoteSocket, serialNumber, pushVersionEqualOrGreaterTo3);
 
                 }
                 else if (strReceive.IndexOf("devicecmd?") > 0)
                 {
                     AccessUtils.AccessUtils.LogPush.Debug("devicecmd");
-                    devicecmdProcess(bReceive, serialNumber);
+                    lock (_commandSendToDevice)
+                        devicecmdProcess(bReceive, serialNumber);
                     SendOk(sHttpVersion, sMimeType1, ref remoteSocket, serialNumber);
 
 
@@ -342,11 +358,16 @@ namespace PushServer
                 else if (strReceive.IndexOf("fdata?") > 0)
                 {
                     AccessUtils.AccessUtils.LogPush.Debug("fdata");
+                    SendOk(sHttpVersion, sMimeType1, ref remoteSocket, serialNumber);
                 }
             }
             catch (Exception ex)
             {
                 AccessUtils.AccessUtils.LogPush.Debug("Error in Thread: " + ex.Message, ex);
+            }
+            finally
+            {
+                remoteSocket.Close();
             }
         }
 
@@ -519,7 +540,7 @@ namespace PushServer
             else if (strReceive.Contains("tablename=user"))
             {
                 cmdstring = "user=" + System.Text.RegularExpressions.Regex.Matches(strReceive, "uid=").Count;
-                DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+                dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
                 if (dtDev != null && dtDev.Rows.Count > 0)
                 {
                     string idDevice = dtDev.Rows[0]["idDevices"].ToString();
@@ -778,7 +799,7 @@ namespace PushServer
 
                     }
 
-                    DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+                    dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
                     if (dtDev != null && dtDev.Rows.Count > 0)
                     {
                         int devtimezone = Convert.ToInt32(dtDev.Rows[0]["deviceTimeZone"]);
@@ -947,7 +968,7 @@ namespace PushServer
                     else if (strReceive.Contains("table=tabledata") && strReceive.Contains("tablename=user"))
                     {
 
-                        DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+                        dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
                         if (dtDev != null && dtDev.Rows.Count > 0)
                         {
                             string idDevice = dtDev.Rows[0]["idDevices"].ToString();
@@ -1283,7 +1304,7 @@ namespace PushServer
 
                     DateTime datetimemov = Convert.ToDateTime(time);
 
-                    DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+                    dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
                     if (dtDev != null && dtDev.Rows.Count > 0)
                     {
                         AccessUtils.AccessUtils.LogPush.Debug("device found in database");
@@ -1596,7 +1617,7 @@ namespace PushServer
             string outbuffer = "";
             bool commandcreate = false;
 
-            DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+            dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
             if (dtDev != null && dtDev.Rows.Count > 0)
             {
                 if (dtDev.Rows[0]["updatedAt"].ToString() == "")
@@ -1723,7 +1744,7 @@ namespace PushServer
                                     else
                                     {
                                         _commandCount++;
-                                        string commandNumber = string.Format("ID6{0}", i.ToString("D2"));
+                                        string commandNumber = string.Format("ID6{0}", _commandCount.ToString("D2"));
                                         outbuffer += string.Format("C:{0}:{1}\n", commandNumber, ss3);
                                         _commandSendToDevice.Add(commandNumber + ":" + CommandBall);
                                     }
@@ -1999,7 +2020,7 @@ namespace PushServer
                             }
                             else
                             {
-                                DataTable dttti = dictionaryDeviceInformation[serialNumber];
+                                dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dttti);
                                 if (dttti != null && dttti.Rows.Count > 0)
                                 {
                                     if (Convert.ToBoolean(dttti.Rows[0]["isTimeDevice"]) && !Convert.ToBoolean(dttti.Rows[0]["isAccessDevice"]))
@@ -2099,7 +2120,7 @@ namespace PushServer
             string[] teste = sBuffer.Split('\n');
             string[] teste4 = teste[0].Split('&');
 
-            DataTable dtDev = dictionaryDeviceInformation[serialNumber];
+            dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
             if (dtDev != null && dtDev.Rows.Count > 0)
             {
                 string idDevice = dtDev.Rows[0]["idDevices"].ToString();

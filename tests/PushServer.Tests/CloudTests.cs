@@ -73,9 +73,9 @@ namespace PushServer.Tests
             Assert.Equal("OK", _server.Post("cdata?SN=CLOUD1&table=rtlog&pushver=3.1.2", "time=2026-12-01 08:00:00\tpin=401\tverifytype=1\n"));
             Assert.Equal("OK", _server.Post("cdata?SN=CLOUD2&table=ATTLOG&Stamp=1&pushver=2.4.1", "401\t2026-12-01 09:00:00\t0\t1\t0\n"));
             // the account that is turned off serves nothing
-            Assert.Null(_server.Post("cdata?SN=CLOUD3&table=rtlog&pushver=3.1.2", "time=2026-12-01 10:00:00\tpin=401\tverifytype=1\n"));
+            Assert.Equal("", _server.Post("cdata?SN=CLOUD3&table=rtlog&pushver=3.1.2", "time=2026-12-01 10:00:00\tpin=401\tverifytype=1\n"));
             // nor does a database that cannot be opened
-            Assert.Null(_server.Get("ping?SN=CLOUD4&pushver=3.1.2"));
+            Assert.Equal("", _server.Get("ping?SN=CLOUD4&pushver=3.1.2"));
 
             Assert.Equal("2026-12-01 08:00:00 device1;", Moviments(1));
             Assert.Equal("2026-12-01 09:00:00 device2;", Moviments(2));

@@ -81,13 +81,21 @@ namespace PushServer.Tests
         }
 
         [Fact]
+        public void DeviceNotInDevicesIsAnsweredOk()
+        {
+            Assert.Equal("OK", _server.Get("getrequest?SN=NODEV&pushver=2.4.1"));
+        }
+
+        [Fact]
         public void OlderFirmwareGetsItsCommandsFormattedThenItsRawLines()
         {
             string idDevice = _server.AddDevice("CMD2");
             AddEnrolledEmployee(302);
             _server.Execute("UPDATE Devices SET updatedAt = @p0 WHERE idDevices = @p1", DateTime.Now, idDevice);
             string raw = Guid.NewGuid().ToString();
-            _server.Execute("INSERT INTO CommandsGRPS (idCommandsGRPS, serialNumber, Command) VALUES (@p0, 'CMD2', 'INFO')", raw);
+            string rawLater = Guid.NewGuid().ToString();
+            _server.Execute("INSERT INTO CommandsGRPS (idCommandsGRPS, serialNumber, Command, createdAt) VALUES (@p0, 'CMD2', 'INFO', '2026-01-01 00:00:01'), " +
+                "(@p1, 'CMD2', 'LOG', '2026-01-01 00:00:02')", raw, rawLater);
             string sendUser = Queue(idDevice, Oids.oidCommandsSendUser, "302|false|true|false|false|false|0|0|false", 1);
             string clearLog = Queue(idDevice, Oids.oidCommandsDeleteMovements, "", 2);
             Queue(idDevice, Oids.oidCommandsDeleteUsers, "302", 3);
@@ -102,9 +110,17 @@ namespace PushServer.Tests
             Assert.Equal(1L, Command(clearLog)["status"]);
 
             string rawLines = _server.Get("getrequest?SN=CMD2");
-            Assert.Matches(@"^C:(ID6\d+):INFO\n$", rawLines);
-            _server.Post("devicecmd?SN=CMD2", "ID=" + Regex.Match(rawLines, @"C:(ID6\d+):").Groups[1].Value + "&Return=0&CMD=INFO\n");
+            Assert.Matches(@"^C:(ID6\d+):INFO\nC:(ID6\d+):LOG\n$", rawLines);
+            string infoAnswer = "ID=" + Regex.Match(rawLines, @"C:(ID6\d+):").Groups[1].Value + "&Return=0&CMD=INFO";
+            _server.Post("devicecmd?SN=CMD2", infoAnswer + "\n");
             Assert.Equal(1L, _server.Query("SELECT status FROM CommandsGRPS WHERE idCommandsGRPS = @p0", raw).Rows[0][0]);
+
+            // the line still waiting is sent again under an id of its own, so its answer leaves the first one's alone
+            string laterLines = _server.Get("getrequest?SN=CMD2");
+            Assert.Matches(@"^C:(ID6\d+):LOG\n$", laterLines);
+            _server.Post("devicecmd?SN=CMD2", "ID=" + Regex.Match(laterLines, @"C:(ID6\d+):").Groups[1].Value + "&Return=0&CMD=LOG\n");
+            Assert.Equal(infoAnswer, _server.Query("SELECT result FROM CommandsGRPS WHERE idCommandsGRPS = @p0", raw).Rows[0][0]);
+            Assert.Equal(1L, _server.Query("SELECT status FROM CommandsGRPS WHERE idCommandsGRPS = @p0", rawLater).Rows[0][0]);
         }
     }
 }

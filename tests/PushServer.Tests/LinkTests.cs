@@ -36,9 +36,9 @@ namespace PushServer.Tests
         }
 
         [Fact]
-        public void BlankSerialNumberIsNotAnswered()
+        public void BlankSerialNumberIsClosedWithoutAnswer()
         {
-            Assert.Null(_server.Get("ping?SN=&pushver=3.1.2"));
+            Assert.Equal("", _server.Get("ping?SN=&pushver=3.1.2"));
         }
 
         [Fact]

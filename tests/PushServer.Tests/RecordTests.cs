@@ -36,6 +36,19 @@ namespace PushServer.Tests
         }
 
         [Fact]
+        public void PostInSegmentsIsReadWhole()
+        {
+            _server.AddDevice("ATTS");
+            _server.AddEmployee(105, "Luz");
+            string idEmployee = _server.AddEmployee(106, "Mar");
+
+            Assert.Equal("OK", _server.Post("cdata?SN=ATTS&table=rtlog&pushver=3.1.2",
+                "time=2026-12-01 12:00:00\tpin=105\tverifytype=1\n", "time=2026-12-01 12:01:00\tpin=106\tverifytype=1\n"));
+
+            Assert.Equal(1, Count("SELECT * FROM EmployeesMoviments WHERE idEmployees = @p0", idEmployee));
+        }
+
+        [Fact]
         public void QueryDataTransactionsAreCountedAndStored()
         {
             _server.AddDevice("ATTQ");

@@ -124,22 +124,28 @@ namespace PushServer.Tests
             return Send("GET /iclock/" + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: iClock Proxy/1.09\r\nAccept: */*\r\n\r\n");
         }
 
-        // five headers before the body, as the terminals send
-        public string Post(string pathAndQuery, string body)
+        // five headers before the body, as the terminals send; the parts of a body come a second and a half apart
+        public string Post(string pathAndQuery, params string[] body)
         {
-            return Send("POST /iclock/" + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: iClock Proxy/1.09\r\nAccept: */*\r\n" +
-                "Content-Type: text/plain\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
+            body[0] = "POST /iclock/" + pathAndQuery + " HTTP/1.1\r\nHost: 127.0.0.1\r\nUser-Agent: iClock Proxy/1.09\r\nAccept: */*\r\n" +
+                "Content-Type: text/plain\r\nContent-Length: " + string.Concat(body).Length + "\r\n\r\n" + body[0];
+            return Send(body);
         }
 
-        // the body of the answer; null when the server does not answer
-        private string Send(string request)
+        // the body of the answer; "" when the server closes without answering, null when it leaves the connection open
+        private string Send(params string[] parts)
         {
             using (TcpClient client = new TcpClient("127.0.0.1", Port))
             {
-                client.ReceiveTimeout = 4000;
+                client.ReceiveTimeout = 20000;
                 NetworkStream stream = client.GetStream();
-                byte[] bytes = Encoding.ASCII.GetBytes(request);
-                stream.Write(bytes, 0, bytes.Length);
+                for (int i = 0; i < parts.Length; i++)
+                {
+                    if (i > 0)
+                        System.Threading.Thread.Sleep(1500);
+                    byte[] bytes = Encoding.ASCII.GetBytes(parts[i]);
+                    stream.Write(bytes, 0, bytes.Length);
+                }
                 MemoryStream answer = new MemoryStream();
                 try
                 {
@@ -150,7 +156,7 @@ namespace PushServer.Tests
                     return null;
                 }
                 string text = Encoding.ASCII.GetString(answer.ToArray());
-                return text.Substring(text.IndexOf("\r\n\r\n") + 4);
+                return text == "" ? text : text.Substring(text.IndexOf("\r\n\r\n") + 4);
             }
         }
 
