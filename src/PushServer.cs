@@ -98,9 +98,10 @@ namespace PushServer
         public void stopService()
         {
             Working = false;
+            serverSocket.Stop();
         }
 
-        private static bool Working = true;
+        private static volatile bool Working = true;
 
         public bool checkConnect(string ip)
         {
@@ -602,7 +603,7 @@ namespace PushServer
 
         private string GetDateFormated()
         {
-            DateTime now = DateTime.Now;
+            DateTime now = DateTime.UtcNow;
             string weekDay = now.DayOfWeek.ToString().Remove(3);
             string month = now.Month.ToString();
             switch (month)
@@ -692,7 +693,7 @@ namespace PushServer
 
             sBuffer = sBuffer + "Accept-Ranges: bytes\r\n";
 
-            sBuffer = sBuffer + GetDateFormated() + " GMT\r\n";
+            sBuffer = sBuffer + GetDateFormated() + "\r\n";
             sBuffer = sBuffer + "Content-Length: " + iTotBytes + "\r\n\r\n";
 
             Byte[] bSendData = Encoding.GetEncoding("gb2312").GetBytes(sBuffer);
@@ -1211,7 +1212,7 @@ namespace PushServer
                         AccessUtils.AccessUtils.LogPush.Debug("usinlog");
                         usinlog(strReceive, serialNumber);
                     }
-                    if (strReceive.IndexOf("Stamp", 1) > 0 && strReceive.IndexOf("USER", 1) > 0 && strReceive.IndexOf("Name", 1) > 0)
+                    else if (strReceive.IndexOf("Stamp", 1) > 0 && strReceive.IndexOf("USER", 1) > 0 && strReceive.IndexOf("Name", 1) > 0)
                     {
                         AccessUtils.AccessUtils.LogPush.Debug("usinlog");
                         usinlog(strReceive, serialNumber);
