@@ -125,9 +125,10 @@ namespace PushServer
                 // a large post comes in several segments: read on until the body of its Content-Length is in
                 string sHeader = Encoding.ASCII.GetString(bReceive, 0, i);
                 Match contentLength = Regex.Match(sHeader, "Content-Length: *(\\d+)", RegexOptions.IgnoreCase);
-                if (sHeader.IndexOf("\r\n\r\n") > 0 && contentLength.Success)
+                int headerEnd = sHeader.IndexOf("\r\n\r\n");
+                if (headerEnd > 0 && contentLength.Success)
                 {
-                    int total = (int)Math.Min(sHeader.IndexOf("\r\n\r\n") + 4 + Convert.ToInt64(contentLength.Groups[1].Value), bReceive.Length);
+                    int total = (int)Math.Min(headerEnd + 4 + Convert.ToInt64(contentLength.Groups[1].Value), bReceive.Length);
                     int received = i;
                     while (i < total && received > 0)
                     {
