@@ -81,7 +81,7 @@ namespace PushServer
                 {
                     remoteSocket = serverSocket.AcceptSocket();
                     System.Threading.Thread.Sleep(100);
-                    System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(ThreadProc), remoteSocket);
+                    System.Threading.ThreadPool.QueueUserWorkItem(ThreadProc, remoteSocket);
                 }
                 catch (Exception ex)
                 {
@@ -135,11 +135,6 @@ namespace PushServer
                         received = remoteSocket.Receive(bReceive, i, total - i, SocketFlags.None);
                         i += received;
                     }
-                }
-                byte[] bReceive1 = new byte[i];
-                for (int z = 0; z < i; z++)
-                {
-                    bReceive1[z] = bReceive[z];
                 }
                 string strReceive = Encoding.ASCII.GetString(bReceive);
                 strReceive = strReceive.Replace("\0", string.Empty);
@@ -470,7 +465,7 @@ namespace PushServer
             string cmdstring = "OK";
             if (strReceive.Contains("tablename=transaction"))
             {
-                cmdstring = "transaction=" + System.Text.RegularExpressions.Regex.Matches(strReceive, "cardno=").Count;
+                cmdstring = "transaction=" + Regex.Matches(strReceive, "cardno=").Count;
                 string[] dataPosts = strReceive.Split('\n');
                 foreach (string str2 in dataPosts)
                 {
@@ -541,7 +536,7 @@ namespace PushServer
             }
             else if (strReceive.Contains("tablename=user"))
             {
-                cmdstring = "user=" + System.Text.RegularExpressions.Regex.Matches(strReceive, "uid=").Count;
+                cmdstring = "user=" + Regex.Matches(strReceive, "uid=").Count;
                 dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
                 if (dtDev != null && dtDev.Rows.Count > 0)
                 {
@@ -659,14 +654,7 @@ namespace PushServer
             if (second.Length == 1)
                 second = "0" + second;
 
-            return ("Date: "
-                            + (weekDay + ", "
-                            + (now.Day + (" "
-                            + (month + (" "
-                            + (now.Year + (" "
-                            + (hour + (":"
-                            + (minute + (":"
-                            + (second + " GMT")))))))))))));
+            return "Date: " + weekDay + ", " + now.Day + " " + month + " " + now.Year + " " + hour + ":" + minute + ":" + second + " GMT";
         }
 
         private void WaitForPostData()
@@ -705,18 +693,13 @@ namespace PushServer
         // Sends Data To Browser
         public void SendToBrowser(byte[] bSendData, ref Socket mySocket)
         {
-            int numBytes = 0;
             try
             {
                 if (mySocket.Connected)
                 {
-                    if ((numBytes = mySocket.Send(bSendData, bSendData.Length, SocketFlags.None)) == -1)
+                    if (mySocket.Send(bSendData, bSendData.Length, SocketFlags.None) == -1)
                     {
                         AccessUtils.AccessUtils.LogPush.Debug("Socket Error: Cannot Send Packet");
-                    }
-                    else
-                    {
-
                     }
                 }
                 else
@@ -1426,8 +1409,7 @@ namespace PushServer
         {
             try
             {
-                string devResult = Encoding.ASCII.GetString(bReceive);
-                string result = devResult;
+                string result = Encoding.ASCII.GetString(bReceive);
                 ////there could be multiple ID= records
                 string[] ss1 = result.Split('\n');
                 for (int i = 0; i < ss1.Length; i++)
@@ -1444,7 +1426,7 @@ namespace PushServer
                             {
                                 String[] ss3 = _commandSendToDevice[j].Split(':');
                                 string ss4 = ss3[1];
-                                int status = dictionaryDeviceDatabase[serialNumber].UpdateCommand(ss4, 1, "", ss1[i]);
+                                dictionaryDeviceDatabase[serialNumber].UpdateCommand(ss4, 1, "", ss1[i]);
 
                             }
                         }
@@ -1463,7 +1445,6 @@ namespace PushServer
         private void enfacelog(string sBuffer, string serialNumber)
         {
             string[] teste = sBuffer.Split('\n');
-            string[] teste4 = teste[0].Split('&');
 
             for (int i = 7; i < teste.Length - 1; i++)
             {
@@ -1561,7 +1542,6 @@ namespace PushServer
         private void enfplog(string sBuffer, string serialNumber)
         {
             string[] teste = sBuffer.Split('\n');
-            string[] teste4 = teste[0].Split('&');
 
             for (int i = 7; i < teste.Length - 1; i++)
             {
@@ -2120,7 +2100,6 @@ namespace PushServer
         private void usinlog(string sBuffer, string serialNumber)
         {
             string[] teste = sBuffer.Split('\n');
-            string[] teste4 = teste[0].Split('&');
 
             dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
             if (dtDev != null && dtDev.Rows.Count > 0)
