@@ -159,8 +159,8 @@ namespace PushServer
 
 
                 string serialNumber = null;
-                string str3 = strReceive.Substring(strReceive.IndexOf("SN=") + 3);
-                getnumberWithChars(str3, ref serialNumber);
+                string serialNumberText = strReceive.Substring(strReceive.IndexOf("SN=") + 3);
+                getnumberWithChars(serialNumberText, ref serialNumber);
                 if (serialNumber == "")
                 {
                     AccessUtils.AccessUtils.LogPush.Debug("Blank serial number: " + serialNumber);
@@ -410,9 +410,9 @@ namespace PushServer
             AccessUtils.AccessUtils.LogPush.Debug("send to " + serialNumber + " cmdstring: " + cmdstring);
             byte[] bSendData = Encoding.GetEncoding("gb2312").GetBytes(cmdstring);
 
-            int PostSizeFirmware3 = bSendData.Length;
+            int length = bSendData.Length;
 
-            SendHeader(sHttpVersion, sMimeType1, PostSizeFirmware3, " 200 OK", ref remoteSocket);
+            SendHeader(sHttpVersion, sMimeType1, length, " 200 OK", ref remoteSocket);
             SendToBrowser(bSendData, ref remoteSocket);
 
             remoteSocket.Close();
@@ -426,9 +426,9 @@ namespace PushServer
             string cmdstring = @"OK";
             byte[] bSendData = Encoding.GetEncoding("gb2312").GetBytes(cmdstring);
 
-            int PostSizeFirmware3 = bSendData.Length;
+            int length = bSendData.Length;
 
-            SendHeader(sHttpVersion, sMimeType1, PostSizeFirmware3, " 200 OK", ref remoteSocket);
+            SendHeader(sHttpVersion, sMimeType1, length, " 200 OK", ref remoteSocket);
             SendToBrowser(bSendData, ref remoteSocket);
 
             remoteSocket.Close();
@@ -450,9 +450,9 @@ namespace PushServer
 
             byte[] bSendData = Encoding.GetEncoding("gb2312").GetBytes(cmdstring);
 
-            int PostSizeFirmware3 = bSendData.Length;
+            int length = bSendData.Length;
 
-            SendHeader(sHttpVersion, sMimeType1, PostSizeFirmware3, " 200 OK", ref remoteSocket);
+            SendHeader(sHttpVersion, sMimeType1, length, " 200 OK", ref remoteSocket);
             SendToBrowser(bSendData, ref remoteSocket);
 
             remoteSocket.Close();
@@ -467,12 +467,12 @@ namespace PushServer
             {
                 cmdstring = "transaction=" + Regex.Matches(strReceive, "cardno=").Count;
                 string[] dataPosts = strReceive.Split('\n');
-                foreach (string str2 in dataPosts)
+                foreach (string dataPost in dataPosts)
                 {
-                    if (str2.StartsWith("transaction"))
+                    if (dataPost.StartsWith("transaction"))
                     {
-                        string str3 = str2.Replace("\r", "");
-                        string[] paramsPost = str3.Split('\t');
+                        string dataLine = dataPost.Replace("\r", "");
+                        string[] paramsPost = dataLine.Split('\t');
                         string pin = "";
                         string time = "";
                         string verify = "0";
@@ -543,12 +543,12 @@ namespace PushServer
                     string idDevice = dtDev.Rows[0]["idDevices"].ToString();
 
                     string[] dataPosts = strReceive.Split('\n');
-                    foreach (string str2 in dataPosts)
+                    foreach (string dataPost in dataPosts)
                     {
-                        if (str2.Contains("uid=") && str2.Contains("pin="))
+                        if (dataPost.Contains("uid=") && dataPost.Contains("pin="))
                         {
-                            string str3 = str2.Replace("\r", "");
-                            string[] paramsPost = str3.Split('\t');
+                            string dataLine = dataPost.Replace("\r", "");
+                            string[] paramsPost = dataLine.Split('\t');
                             string pin = "";
                             string name = "0";
                             string card = "";
@@ -587,9 +587,9 @@ namespace PushServer
 
             byte[] bSendData = Encoding.GetEncoding("gb2312").GetBytes(cmdstring);
 
-            int PostSizeFirmware3 = bSendData.Length;
+            int length = bSendData.Length;
 
-            SendHeader(sHttpVersion, sMimeType1, PostSizeFirmware3, " 200 OK", ref remoteSocket);
+            SendHeader(sHttpVersion, sMimeType1, length, " 200 OK", ref remoteSocket);
             SendToBrowser(bSendData, ref remoteSocket);
 
             remoteSocket.Close();
@@ -868,8 +868,8 @@ namespace PushServer
                         string real = "1101111011";
                         string ency = "1";
                         string rtype = "0";
-                        string str3 = strReceive.Substring(strReceive.IndexOf("SN=") + 3);
-                        getnumber(str3, ref pin);
+                        string serialNumberText = strReceive.Substring(strReceive.IndexOf("SN=") + 3);
+                        getnumber(serialNumberText, ref pin);
                         string timeoutOption = "60";
                         commandString = "GET OPTION FROM:" + pin +
                             "\r\nErrorDelay=" + ered +
@@ -899,12 +899,12 @@ namespace PushServer
                     if (strReceive.Contains("table=rtlog"))
                     {
                         string[] dataPosts = strReceive.Split('\n');
-                        foreach (string str2 in dataPosts)
+                        foreach (string dataPost in dataPosts)
                         {
-                            if (str2.Contains("time=") && str2.Contains("pin="))
+                            if (dataPost.Contains("time=") && dataPost.Contains("pin="))
                             {
-                                string str3 = str2.Replace("\r", "");
-                                string[] paramsPost = str3.Split('\t');
+                                string dataLine = dataPost.Replace("\r", "");
+                                string[] paramsPost = dataLine.Split('\t');
                                 string pin = "";
                                 string time = "";
                                 string verify = "0";
@@ -960,12 +960,12 @@ namespace PushServer
 
 
                             string[] dataPosts = strReceive.Split('\n');
-                            foreach (string str2 in dataPosts)
+                            foreach (string dataPost in dataPosts)
                             {
-                                if (str2.Contains("uid=") && str2.Contains("pin="))
+                                if (dataPost.Contains("uid=") && dataPost.Contains("pin="))
                                 {
-                                    string str3 = str2.Replace("\r", "");
-                                    string[] paramsPost = str3.Split('\t');
+                                    string dataLine = dataPost.Replace("\r", "");
+                                    string[] paramsPost = dataLine.Split('\t');
                                     string pin = "";
                                     string name = "0";
                                     string card = "";
@@ -1004,12 +1004,12 @@ namespace PushServer
                     else if (strReceive.Contains("table=tabledata") && strReceive.Contains("tablename=extuser"))
                     {
                         string[] dataPosts = strReceive.Split('\n');
-                        foreach (string str2 in dataPosts)
+                        foreach (string dataPost in dataPosts)
                         {
-                            if (str2.Contains("uid=") && str2.Contains("pin="))
+                            if (dataPost.Contains("uid=") && dataPost.Contains("pin="))
                             {
-                                string str3 = str2.Replace("\r", "");
-                                string[] paramsPost = str3.Split('\t');
+                                string dataLine = dataPost.Replace("\r", "");
+                                string[] paramsPost = dataLine.Split('\t');
                                 string pin = "";
                                 string firstname = "0";
                                 string lastname = "";
@@ -1038,12 +1038,12 @@ namespace PushServer
                     else if (strReceive.Contains("table=tabledata") && strReceive.Contains("tablename=templatev10"))
                     {
                         string[] dataPosts = strReceive.Split('\n');
-                        foreach (string str2 in dataPosts)
+                        foreach (string dataPost in dataPosts)
                         {
-                            if (str2.Contains("templatev10") && str2.Contains("pin="))
+                            if (dataPost.Contains("templatev10") && dataPost.Contains("pin="))
                             {
-                                string str3 = str2.Replace("\r", "");
-                                string[] paramsPost = str3.Split('\t');
+                                string dataLine = dataPost.Replace("\r", "");
+                                string[] paramsPost = dataLine.Split('\t');
                                 string pin = "";
                                 string fingerid = "0";
                                 string templatein = "";
@@ -1081,12 +1081,12 @@ namespace PushServer
                     else if (strReceive.Contains("table=tabledata") && strReceive.Contains("tablename=biodata"))
                     {
                         string[] dataPosts = strReceive.Split('\n');
-                        foreach (string str2 in dataPosts)
+                        foreach (string dataPost in dataPosts)
                         {
-                            if (str2.Contains("biodata") && str2.Contains("pin="))
+                            if (dataPost.Contains("biodata") && dataPost.Contains("pin="))
                             {
-                                string str3 = str2.Replace("\r", "");
-                                string[] paramsPost = str3.Split('\t');
+                                string dataLine = dataPost.Replace("\r", "");
+                                string[] paramsPost = dataLine.Split('\t');
                                 string pin = "";
                                 string index = "0";
                                 string type = "";
@@ -1227,35 +1227,35 @@ namespace PushServer
                 string sn = "";
                 string workCode = "";
 
-                string[] teste = sBuffer.Split('\n');
-                string[] teste4 = teste[0].Split('&');
-                string[] tecla = teste4[0].Split('?');
-                string[] teste3 = tecla[1].Split('=');
-                sn = teste3[1];
-                AccessUtils.AccessUtils.LogPush.Debug("teste.Length: " + teste.Length);
-                if (teste.Length > 8)
+                string[] lines = sBuffer.Split('\n');
+                string[] firstLineParams = lines[0].Split('&');
+                string[] pathAndQuery = firstLineParams[0].Split('?');
+                string[] serialNumberParam = pathAndQuery[1].Split('=');
+                sn = serialNumberParam[1];
+                AccessUtils.AccessUtils.LogPush.Debug("lines.Length: " + lines.Length);
+                if (lines.Length > 8)
                 {
-                    for (int k = 7; k < teste.Length - 1; k++)
+                    for (int k = 7; k < lines.Length - 1; k++)
                     {
-                        AccessUtils.AccessUtils.LogPush.Debug("string to process: " + teste[k]);
-                        string[] str3 = teste[k].Split('\t');
-                        AccessUtils.AccessUtils.LogPush.Debug("lenght of split by tab: " + str3.Length);
-                        if (str3.Length > 3)
+                        AccessUtils.AccessUtils.LogPush.Debug("string to process: " + lines[k]);
+                        string[] fields = lines[k].Split('\t');
+                        AccessUtils.AccessUtils.LogPush.Debug("lenght of split by tab: " + fields.Length);
+                        if (fields.Length > 3)
                         {
-                            pin = str3[0];
+                            pin = fields[0];
                             AccessUtils.AccessUtils.LogPush.Debug("pin: " + pin);
-                            time = str3[1];
+                            time = fields[1];
                             AccessUtils.AccessUtils.LogPush.Debug("time: " + time);
-                            status = str3[2];
+                            status = fields[2];
                             AccessUtils.AccessUtils.LogPush.Debug("status: " + status);
-                            verify = str3[3];
+                            verify = fields[3];
                             AccessUtils.AccessUtils.LogPush.Debug("verify: " + verify);
 
                             //Gave erros on db for Null value
                             workCode = "0";
-                            if (str3.Length > 4)
+                            if (fields.Length > 4)
                             {
-                                workCode = str3[4];
+                                workCode = fields[4];
                                 AccessUtils.AccessUtils.LogPush.Debug("workCode: " + workCode);
                             }
 
@@ -1411,22 +1411,22 @@ namespace PushServer
             {
                 string result = Encoding.ASCII.GetString(bReceive);
                 ////there could be multiple ID= records
-                string[] ss1 = result.Split('\n');
-                for (int i = 0; i < ss1.Length; i++)
+                string[] lines = result.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
                 {
-                    if (ss1[i].StartsWith("ID="))
+                    if (lines[i].StartsWith("ID="))
                     {
-                        String[] ss2 = ss1[i].Split('&');
+                        String[] fields = lines[i].Split('&');
 
-                        String s1 = ss2[0].Replace("ID=", "").Trim();
+                        String commandId = fields[0].Replace("ID=", "").Trim();
 
                         for (int j = 0; j < _commandSendToDevice.Count; j++)
                         {
-                            if (_commandSendToDevice[j].StartsWith(s1 + ":"))
+                            if (_commandSendToDevice[j].StartsWith(commandId + ":"))
                             {
-                                String[] ss3 = _commandSendToDevice[j].Split(':');
-                                string ss4 = ss3[1];
-                                dictionaryDeviceDatabase[serialNumber].UpdateCommand(ss4, 1, "", ss1[i]);
+                                String[] sentCommand = _commandSendToDevice[j].Split(':');
+                                string idCommand = sentCommand[1];
+                                dictionaryDeviceDatabase[serialNumber].UpdateCommand(idCommand, 1, "", lines[i]);
 
                             }
                         }
@@ -1444,18 +1444,18 @@ namespace PushServer
 
         private void enfacelog(string sBuffer, string serialNumber)
         {
-            string[] teste = sBuffer.Split('\n');
+            string[] lines = sBuffer.Split('\n');
 
-            for (int i = 7; i < teste.Length - 1; i++)
+            for (int i = 7; i < lines.Length - 1; i++)
             {
-                string[] teste2 = teste[i].Split('\t');
+                string[] fields = lines[i].Split('\t');
 
-                if (teste2.Length > 4 && teste2[0].Contains("FACE PIN"))
+                if (fields.Length > 4 && fields[0].Contains("FACE PIN"))
                 {
-                    AccessUtils.AccessUtils.LogPush.Debug("str3=" + teste2.Length);
-                    string pin = teste2[0].Split('=')[1];//PIN=qwerqwr1
+                    AccessUtils.AccessUtils.LogPush.Debug("fields=" + fields.Length);
+                    string pin = fields[0].Split('=')[1];//PIN=qwerqwr1
                     AccessUtils.AccessUtils.LogPush.Debug("pin=" + pin);
-                    ProcessEmployeeFace(serialNumber, pin, teste2[4].Replace("TMP=", ""), Convert.ToInt32(teste2[1].Split('=')[1]));
+                    ProcessEmployeeFace(serialNumber, pin, fields[4].Replace("TMP=", ""), Convert.ToInt32(fields[1].Split('=')[1]));
                 }
             }
 
@@ -1525,8 +1525,8 @@ namespace PushServer
                     AccessUtils.AccessUtils.LogPush.Debug("index=" + index);
 
 
-                    DataTable dtFinger = dictionaryDeviceDatabase[serialNumber].GetUserFace(idEmployees, index);
-                    if (dtFinger == null || dtFinger.Rows.Count == 0)
+                    DataTable dtFace = dictionaryDeviceDatabase[serialNumber].GetUserFace(idEmployees, index);
+                    if (dtFace == null || dtFace.Rows.Count == 0)
                     {
                         dictionaryDeviceDatabase[serialNumber].AddFace(idEmployees, index, template, true);
                     }
@@ -1541,19 +1541,19 @@ namespace PushServer
 
         private void enfplog(string sBuffer, string serialNumber)
         {
-            string[] teste = sBuffer.Split('\n');
+            string[] lines = sBuffer.Split('\n');
 
-            for (int i = 7; i < teste.Length - 1; i++)
+            for (int i = 7; i < lines.Length - 1; i++)
             {
-                if (teste[i].Contains("FP PIN"))
+                if (lines[i].Contains("FP PIN"))
                 {
-                    AccessUtils.AccessUtils.LogPush.Debug("string: " + teste[i]);
+                    AccessUtils.AccessUtils.LogPush.Debug("string: " + lines[i]);
                     AccessUtils.AccessUtils.LogPush.Debug("i: " + i);
-                    string[] teste2 = teste[i].Split('\t');
-                    AccessUtils.AccessUtils.LogPush.Debug("str3: " + teste2[0]);
-                    string pin = teste2[0].Split('=')[1];//PIN=qwerqwr1
+                    string[] fields = lines[i].Split('\t');
+                    AccessUtils.AccessUtils.LogPush.Debug("fields: " + fields[0]);
+                    string pin = fields[0].Split('=')[1];//PIN=qwerqwr1
                     AccessUtils.AccessUtils.LogPush.Debug("pin: " + pin);
-                    ProcessEmployeeFingerPrint(serialNumber, pin, teste2[1].Split('=')[1], teste2[4].Replace("TMP=", ""));
+                    ProcessEmployeeFingerPrint(serialNumber, pin, fields[1].Split('=')[1], fields[4].Replace("TMP=", ""));
 
                 }
             }
@@ -1673,16 +1673,16 @@ namespace PushServer
                 }
                 else
                 {
-                    bool exitef = false;
+                    bool commandsFound = false;
                     int commandSent = 0;
                     DataTable dtCom = dictionaryDeviceDatabase[serialNumber].GetCommands(10, new DateTime(), new DateTime(), "", "", false, serialNumber);
                     if (dtCom != null)
                     {
                         for (int i = 0; i < dtCom.Rows.Count; ++i)
                         {
-                            exitef = true;
+                            commandsFound = true;
 
-                            string CommandBall = dtCom.Rows[i]["idCommandsDevices"].ToString();
+                            string idCommand = dtCom.Rows[i]["idCommandsDevices"].ToString();
 
                             List<string> commands = ProcessCommandToDevices(pushVersionEqualOrGreaterTo3, dtCom.Rows[i], serialNumber);
                             foreach (string com in commands)
@@ -1699,7 +1699,7 @@ namespace PushServer
                                 }
 
                                 outbuffer += string.Format("C:{0}:{1}\n", commandNumber, com);
-                                _commandSendToDevice.Add(commandNumber + ":" + CommandBall);
+                                _commandSendToDevice.Add(commandNumber + ":" + idCommand);
                                 commandSent++;
                             }
                             if (commandSent >= 20)
@@ -1707,7 +1707,7 @@ namespace PushServer
                         }
                     }
 
-                    if (exitef == false)
+                    if (commandsFound == false)
                     {
                         if (pushVersionEqualOrGreaterTo3 == false) //se for ADMS nova o comando TEST EXIST da ERROR
                         {
@@ -1716,19 +1716,19 @@ namespace PushServer
                             {
                                 for (int i = 0; i < dtCom.Rows.Count; ++i)
                                 {
-                                    string ss3 = dtCom.Rows[i]["Command"] + "";
-                                    string CommandBall = dtCom.Rows[i]["idCommandsGRPS"].ToString();
-                                    if (ss3.Contains("C:20:CHECK"))
+                                    string commandText = dtCom.Rows[i]["Command"] + "";
+                                    string idCommand = dtCom.Rows[i]["idCommandsGRPS"].ToString();
+                                    if (commandText.Contains("C:20:CHECK"))
                                     {
-                                        outbuffer += ss3;
-                                        _commandSendToDevice.Add(20 + ":" + CommandBall);
+                                        outbuffer += commandText;
+                                        _commandSendToDevice.Add(20 + ":" + idCommand);
                                     }
                                     else
                                     {
                                         _commandCount++;
                                         string commandNumber = string.Format("ID6{0}", _commandCount.ToString("D2"));
-                                        outbuffer += string.Format("C:{0}:{1}\n", commandNumber, ss3);
-                                        _commandSendToDevice.Add(commandNumber + ":" + CommandBall);
+                                        outbuffer += string.Format("C:{0}:{1}\n", commandNumber, commandText);
+                                        _commandSendToDevice.Add(commandNumber + ":" + idCommand);
                                     }
                                     if (i > 20)
                                         break;
@@ -1980,11 +1980,11 @@ namespace PushServer
                             }
 
                             // retrieve time zone to send to firmware
-                            DataTable dtTtimeZones = dictionaryDeviceDatabase[serialNumber].GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(idEmployees, DateTime.Now, idDevices);
+                            DataTable dtTimeZones = dictionaryDeviceDatabase[serialNumber].GetTimeZonesEmployeesSchedulesFromEmployeeAndDeviceAndDate(idEmployees, DateTime.Now, idDevices);
 
-                            if (dtTtimeZones != null && dtTtimeZones.Rows.Count > 0)
+                            if (dtTimeZones != null && dtTimeZones.Rows.Count > 0)
                             {
-                                string idTimeZones = dtTtimeZones.Rows[0]["idTimeZones"].ToString();
+                                string idTimeZones = dtTimeZones.Rows[0]["idTimeZones"].ToString();
 
                                 // check if a device door is selected
                                 // usar variavel assignDoor, se == -1 dar acesso todas as portas
@@ -2002,10 +2002,10 @@ namespace PushServer
                             }
                             else
                             {
-                                dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dttti);
-                                if (dttti != null && dttti.Rows.Count > 0)
+                                dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
+                                if (dtDev != null && dtDev.Rows.Count > 0)
                                 {
-                                    if (Convert.ToBoolean(dttti.Rows[0]["isTimeDevice"]) && !Convert.ToBoolean(dttti.Rows[0]["isAccessDevice"]))
+                                    if (Convert.ToBoolean(dtDev.Rows[0]["isTimeDevice"]) && !Convert.ToBoolean(dtDev.Rows[0]["isAccessDevice"]))
                                     {
                                         commands.Add(string.Format("DATA UPDATE userauthorize Pin={0}\tAuthorizeTimezoneId=1\tAuthorizeDoorId=1", numberUser));
                                     }
@@ -2099,22 +2099,22 @@ namespace PushServer
         // OLD VERSION
         private void usinlog(string sBuffer, string serialNumber)
         {
-            string[] teste = sBuffer.Split('\n');
+            string[] lines = sBuffer.Split('\n');
 
             dictionaryDeviceInformation.TryGetValue(serialNumber, out DataTable dtDev);
             if (dtDev != null && dtDev.Rows.Count > 0)
             {
                 string idDevice = dtDev.Rows[0]["idDevices"].ToString();
 
-                for (int i = 7; i < teste.Length - 1; i++)
+                for (int i = 7; i < lines.Length - 1; i++)
                 {
-                    if (teste[i].Contains("USER PIN"))
+                    if (lines[i].Contains("USER PIN"))
                     {
-                        string[] teste2 = teste[i].Split('\t');
-                        string pin = teste2[0].Split('=')[1];//PIN=qwerqwr1
-                        string card = teste2[4].Replace("Card=", "");
-                        string pass = teste2[3].Replace("Passwd=", "");
-                        ProcessUser(serialNumber, pin, teste2[1].Split('=')[1], pass, card, idDevice, 0);
+                        string[] fields = lines[i].Split('\t');
+                        string pin = fields[0].Split('=')[1];//PIN=qwerqwr1
+                        string card = fields[4].Replace("Card=", "");
+                        string pass = fields[3].Replace("Passwd=", "");
+                        ProcessUser(serialNumber, pin, fields[1].Split('=')[1], pass, card, idDevice, 0);
 
                     }
                 }
@@ -2253,14 +2253,14 @@ namespace PushServer
                 //+OK:ID6108&Return=-2009&CMD=DATA
 
                 const int DOWNLOAD_DAYS = 5;
-                DateTime test1 = DateTime.Now.AddDays(-DOWNLOAD_DAYS);
-                string CDay1 = test1.Day.ToString();
+                DateTime startDate = DateTime.Now.AddDays(-DOWNLOAD_DAYS);
+                string CDay1 = startDate.Day.ToString();
                 if (CDay1.Length < 2)
                     CDay1 = "0" + CDay1;
-                string CMonth1 = test1.Month.ToString();
+                string CMonth1 = startDate.Month.ToString();
                 if (CMonth1.Length < 2)
                     CMonth1 = "0" + CMonth1;
-                int CYear1 = test1.Year;
+                int CYear1 = startDate.Year;
                 int CYear2 = System.DateTime.Now.Year;
                 string CMonth2 = System.DateTime.Now.Month.ToString();
                 if (CMonth2.Length < 2)
