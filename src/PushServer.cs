@@ -860,25 +860,25 @@ namespace PushServer
                         //	TimeZone = 0
                         //	^
                         //	There is one last empty line after this line followed by a <CR><LF> character pair (0x0D, 0x0A)
-                        string pin = "";
-                        string ered = "60";
-                        string dred = "60";
-                        string tred = "01:00;";
+                        string serialNumberDigits = "";
+                        string errorDelay = "60";
+                        string delay = "60";
+                        string transTimes = "01:00;";
                         string interval = "1";
-                        string real = "1101111011";
-                        string ency = "1";
-                        string rtype = "0";
+                        string transFlag = "1101111011";
+                        string realtime = "1";
+                        string encrypt = "0";
                         string serialNumberText = strReceive.Substring(strReceive.IndexOf("SN=") + 3);
-                        getnumber(serialNumberText, ref pin);
+                        getnumber(serialNumberText, ref serialNumberDigits);
                         string timeoutOption = "60";
-                        commandString = "GET OPTION FROM:" + pin +
-                            "\r\nErrorDelay=" + ered +
-                            "\r\nDelay=" + dred +
-                            "\r\nTransTimes=" + tred +
+                        commandString = "GET OPTION FROM:" + serialNumberDigits +
+                            "\r\nErrorDelay=" + errorDelay +
+                            "\r\nDelay=" + delay +
+                            "\r\nTransTimes=" + transTimes +
                             "\r\nTransInterval=" + interval +
-                            "\r\nTransFlag=" + real +
-                            "\r\nRealtime=" + ency +
-                            "\r\nEncrypt=" + rtype +
+                            "\r\nTransFlag=" + transFlag +
+                            "\r\nRealtime=" + realtime +
+                            "\r\nEncrypt=" + encrypt +
                             "\r\nTimeZone=" + timeZoneValue +
                             "\r\nTimeout=" + timeoutOption +
                             "\r\nSyncTime=" + syncTimeValue +
@@ -1752,7 +1752,6 @@ namespace PushServer
             SendToBrowser(bSendData, ref remoteSocket);
 
             remoteSocket.Close();
-            outbuffer = "";
         }
 
         // get command to send to device from database
