@@ -49,7 +49,7 @@ namespace PushServer.Tests
         }
     }
 
-    // jobs 10 and 11: each device served from its account's SQL Server database
+    // Each device served from its account's SQL Server database
     public class CloudTests : IClassFixture<CloudServer>
     {
         private readonly CloudServer _server;

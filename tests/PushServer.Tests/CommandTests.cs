@@ -6,7 +6,7 @@ using Oids = AccessUtils.Oids;
 
 namespace PushServer.Tests
 {
-    // jobs 8 and 9: queued commands and their results
+    // Queued commands and their results
     public class CommandTests : IClassFixture<Server>
     {
         private readonly Server _server;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PushServer.Tests
 {
-    // jobs 1 to 3: the start, the link and the options
+    // The start, the link and the options
     public class LinkTests : IClassFixture<Server>
     {
         private readonly Server _server;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PushServer.Tests
 {
-    // jobs 4 and 5: attendance and temperature
+    // Attendance and temperature
     public class RecordTests : IClassFixture<Server>
     {
         private readonly Server _server;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace PushServer.Tests
 {
-    // jobs 6 and 7: users and biometrics
+    // Users and biometrics
     public class UserTests : IClassFixture<Server>
     {
         private readonly Server _server;
